@@ -22,7 +22,7 @@ class DesktopMiner
     readonly Window win;
     readonly string root = AppDomain.CurrentDomain.BaseDirectory;
     readonly string settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Zalvitia", "amd-settings.txt");
-    readonly Dictionary<string, string> text = new Dictionary<string, string>(StringComparer.Ordinal);
+    readonly Dictionary<string, string> translations = new Dictionary<string, string>(StringComparer.Ordinal);
     static readonly System.Net.Http.HttpClient publicApi = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(9) };
     readonly DispatcherTimer metricsTimer = new DispatcherTimer();
     Process miner;
@@ -49,12 +49,12 @@ class DesktopMiner
     string Translate(string value)
     {
         string target;
-        if (text.TryGetValue(value, out target)) return target;
+        if (translations.TryGetValue(value, out target)) return target;
         // Dynamic messages are built from a fixed Chinese prefix plus a value, so they miss the
         // exact lookup. Only the prefix is translated and the tail is kept. If the translated
         // prefix ends in ":", a space is added, e.g. "GPUs found:" + "2" becomes "GPUs found: 2".
         foreach (string prefix in new[] { "当前区块 #", "结算至 #", "最近一笔已到账 ", "检测到 AMD 显卡：" })
-            if (value.StartsWith(prefix, StringComparison.Ordinal) && text.TryGetValue(prefix, out target))
+            if (value.StartsWith(prefix, StringComparison.Ordinal) && translations.TryGetValue(prefix, out target))
                 return target + (target.EndsWith(":") ? " " : "") + value.Substring(prefix.Length);
         return value;
     }
@@ -72,7 +72,7 @@ class DesktopMiner
                 // A malformed row stops start-up instead of leaving some text silently
                 // untranslated. A duplicate key also throws, from Dictionary.Add.
                 if (c.Length != 5) throw new InvalidDataException("Invalid AMD translation row");
-                text.Add(c[0], c[language == 0 ? 1 : language]);
+                translations.Add(c[0], c[language == 0 ? 1 : language]);
             }
         XmlDocument document = new XmlDocument();
         document.Load(Path.Combine(root, "AMDWindow.xaml"));
