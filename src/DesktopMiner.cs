@@ -145,8 +145,7 @@ class DesktopMiner
             if (!Regex.IsMatch(wallet, "\\A5[1-9A-HJ-NP-Za-km-z]{47}\\z")) { Label("LastPayment", "填写完整的主网收款地址后显示余额与收益。"); return; }
             await Task.WhenAll(ReadFunds(wallet, version), ReadRewards(wallet, version));
             // A stale round must not restart the timer, or two polling loops could overlap.
-            if (version == metricsVersion) metricsTimer.Interval = TimeSpan.FromSeconds(30);
-            if (version == metricsVersion) metricsTimer.Start();
+            if (version == metricsVersion) { metricsTimer.Interval = TimeSpan.FromSeconds(30); metricsTimer.Start(); }
         };
         win.Closed += delegate { metricsVersion++; metricsTimer.Stop(); };
         metricsTimer.Start();
