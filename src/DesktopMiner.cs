@@ -230,7 +230,7 @@ class DesktopMiner
     {
         try
         {
-            string output = await Task.Run(new Func<string>(ListGpus));
+            string output = await Task.Run(ListGpus);
             // This expects engine lines shaped like "[0] Device name | ...". The combo index is
             // passed back to the engine as --gpu.
             foreach (Match match in Regex.Matches(output, @"(?m)^\[(\d+)\] (.+?) \|")) View<ComboBox>("Gpu").Items.Add(match.Groups[2].Value.Trim());
